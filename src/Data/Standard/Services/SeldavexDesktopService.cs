@@ -1,6 +1,5 @@
 using Data.Standard.Extensions;
 using Data.Standard.Models;
-using Data.Standard.Models.Extensions;
 using System;
 using System.Diagnostics;
 using System.IO;

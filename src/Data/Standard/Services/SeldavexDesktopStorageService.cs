@@ -1,6 +1,5 @@
 using Data.Standard.Extensions;
 using Data.Standard.Models;
-using Data.Standard.Models.Extensions;
 using Microsoft.Extensions.Options;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,9 @@
+namespace Data.Standard.Models
+{
+    public enum SeldavexLauncherUpdateStatus
+    {
+        Good,
+        Patch,
+        Major
+    }
+}

@@ -1,0 +1,11 @@
+namespace VerifyAuthenticode
+{
+    public enum VerifyAuthenticodeResult
+    {
+        Valid,
+        NotSigned,
+        InvalidSignature,
+        UntrustedCertificate,
+        CertificateExpired
+    }
+}
