@@ -14,6 +14,11 @@ namespace DrasaTra.Framework.Views
 
 		public DrasaTraSettings Settings { get; set; }
 
+		/// <summary>
+		/// What made the download fail, for the window's opener; null when it succeeded.
+		/// </summary>
+		public Exception Exception { get; private set; }
+
 		public DownloadDesktopWindow(ISeldavexDesktopService seldavexDesktopService)
 		{
 			this.InitializeComponent();
@@ -32,14 +37,21 @@ namespace DrasaTra.Framework.Views
 
 		/// <summary>
 		/// Starts from Loaded, so Settings must be set before the window is shown. The window
-		/// closes itself once the download task finishes.
+		/// closes itself once the download task finishes or fails.
 		/// </summary>
 		private async void DownloadDT(DrasaTraSettings settings)
 		{
 			var progress = new ProgressWithText<float>("Downloading desktop");
 			progress.ProgressChanged += Progress_ProgressChanged;
 
-			await _seldavexDesktopService.DownloadSeldavexDesktop(settings, progress, default);
+			try
+			{
+				await _seldavexDesktopService.DownloadSeldavexDesktop(settings, progress, default);
+			}
+			catch (Exception ex)
+			{
+				this.Exception = ex;
+			}
 
 			this.Close();
 		}
