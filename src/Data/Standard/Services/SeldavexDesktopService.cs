@@ -88,7 +88,7 @@ namespace Data.Standard.Services
                 // This replaces the whole release folder for the host, and a failed signature
                 // check deletes it, so the installation is gone until the next successful
                 // download.
-                await _desktopStorageService.ExtractReleaseFiles(settings.SeldavexDesktopDownloadUri, settings, desktopStream, sharedFilesStream, cancellationToken);
+                await _desktopStorageService.ExtractReleaseFiles(settings.SeldavexWebUri, settings, desktopStream, sharedFilesStream, cancellationToken);
                 Logger.LogInfo("Files are verified.");
                 // The installation is recorded only after extraction and verification have
                 // succeeded.
