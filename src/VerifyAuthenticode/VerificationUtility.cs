@@ -42,7 +42,7 @@ namespace VerifyAuthenticode
 
             var signer = signedCms.SignerInfos[0];
             byte[] digest;
-            using (HashAlgorithm hash = signer.DigestAlgorithm.Value == Sha1Oid ? SHA1.Create() : signer.DigestAlgorithm.Value == Sha256Oid ? SHA256.Create() : null)
+            using (HashAlgorithm hash = CreateHash(signer.DigestAlgorithm.Value))
             {
                 if (hash == null)
                 {
@@ -89,6 +89,16 @@ namespace VerifyAuthenticode
             }
 
             return VerifyAuthenticodeResult.Valid;
+        }
+
+        private static HashAlgorithm CreateHash(string digestAlgorithmOid)
+        {
+            switch (digestAlgorithmOid)
+            {
+                case Sha1Oid: return SHA1.Create();
+                case Sha256Oid: return SHA256.Create();
+                default: return null;
+            }
         }
 
         /// <summary>

@@ -6,20 +6,12 @@ namespace Data.Standard.Tests
 {
     public class SeldavexLauncherArgumentsTests
     {
-        [Fact]
-        public void ReadsAddressAndTokenFromTheLink()
+        [Theory]
+        [InlineData("seldavex:url-example.org%7Cabc")]
+        [InlineData("seldavex:open-Example.org%7CAbc")] // only the legacy second pass reads it, lowercased
+        public void ReadsAddressAndTokenFromTheLink(string link)
         {
-            var arguments = new SeldavexLauncherArguments(new[] { "DrasaTra.exe", "seldavex:url-example.org%7Cabc" });
-
-            Assert.False(arguments.NoArguments);
-            Assert.Equal(new Uri("https://example.org/"), arguments.SeldavexInstallationUri);
-            Assert.Equal("abc", arguments.SeldavexInstallationLoginToken);
-        }
-
-        [Fact]
-        public void LegacyPassReadsALinkWithoutUrlPrefixAndLowercasesIt()
-        {
-            var arguments = new SeldavexLauncherArguments(new[] { "DrasaTra.exe", "seldavex:open-Example.org%7CAbc" });
+            var arguments = new SeldavexLauncherArguments(new[] { "DrasaTra.exe", link });
 
             Assert.False(arguments.NoArguments);
             Assert.Equal(new Uri("https://example.org/"), arguments.SeldavexInstallationUri);
