@@ -31,8 +31,9 @@ namespace VerifyAuthenticode
             var signedCms = new SignedCms();
             try
             {
-                int certificateLength = BitConverter.ToInt32(file, tableOffset);
-                signedCms.Decode(file.Skip(tableOffset + 8).Take(Math.Min(certificateLength, tableSize) - 8).ToArray());
+                var signature = new byte[Math.Min(BitConverter.ToInt32(file, tableOffset), tableSize) - 8];
+                Array.Copy(file, tableOffset + 8, signature, 0, signature.Length);
+                signedCms.Decode(signature);
                 signedCms.CheckSignature(true);
             }
             catch (Exception)
