@@ -108,7 +108,7 @@ namespace VerifyAuthenticode
         /// </summary>
         private static bool BuildsToTrustedRoot(X509Certificate2 certificate, X509Certificate2Collection extraCertificates)
         {
-            var chain = new X509Chain();
+            using var chain = new X509Chain();
             chain.ChainPolicy.RevocationMode = X509RevocationMode.Offline;
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.IgnoreEndRevocationUnknown |
                                                   X509VerificationFlags.IgnoreCtlSignerRevocationUnknown |

@@ -83,14 +83,18 @@ namespace Data.Standard.Tests
                 var settings = await ServeSite(folder, "435E4C426587C21DF0A0D26A67459F9163E48AFF");
                 var desktop = DesktopService(folder, out _);
 
-                folder.WriteSiteFile("files/desktop.zip", TempFolder.Zip(("Seldavex.exe", File.ReadAllBytes(StandIn))));
-                var refused = await Assert.ThrowsAsync<SeldavexFileVerificationException>(() => desktop.DownloadSeldavexDesktop(settings));
-                Assert.Equal(VerifyAuthenticode.VerifyAuthenticodeResult.NotSigned, refused.Result);
-                Assert.False(Directory.Exists(Path.Combine(folder.File("cache"), "127.0.0.1")));
+                foreach (var name in new[] { "Seldavex.exe", "Seldavex.EXE" })
+                {
+                    folder.WriteSiteFile("files/desktop.zip", TempFolder.Zip((name, File.ReadAllBytes(StandIn))));
+                    var refused = await Assert.ThrowsAsync<SeldavexFileVerificationException>(() => desktop.DownloadSeldavexDesktop(settings));
+                    Assert.Equal(VerifyAuthenticode.VerifyAuthenticodeResult.NotSigned, refused.Result);
+                    Assert.False(Directory.Exists(Path.Combine(folder.File("cache"), "127.0.0.1")));
+                }
 
                 folder.WriteSiteFile("files/desktop.zip", TempFolder.Zip(("../x.txt", new byte[] { 1 })));
                 await Assert.ThrowsAsync<InvalidDataException>(() => desktop.DownloadSeldavexDesktop(settings));
                 Assert.False(File.Exists(Path.Combine(folder.File("cache"), "x.txt")));
+                Assert.False(Directory.Exists(Path.Combine(folder.File("cache"), "127.0.0.1")));
             }
         }
 

@@ -15,6 +15,7 @@ namespace Data.Standard.Tests
             Assert.Equal("24.1", version.ToString(2));
             Assert.Equal("24.1.305", version.ToString(3));
             Assert.Equal(new VersionSeldavex(1, 2, 0, 0), VersionSeldavex.Parse("1.2"));
+            Assert.Equal("0.1.2.3", VersionSeldavex.Parse("0.1.2.3").ToString());
         }
 
         [Fact]
@@ -34,6 +35,7 @@ namespace Data.Standard.Tests
             Assert.False(version.IsDatabaseCompatible(VersionSeldavex.Parse("24.1.4.4")));
             Assert.True(version.IsSameSeasonRelease(VersionSeldavex.Parse("24.1.9.0")));
             Assert.False(version.IsSameSeasonRelease(VersionSeldavex.Parse("24.2.3.4")));
+            Assert.True(VersionSeldavex.Parse("24.1.305.7") <= version.GetSeasonMax());
         }
 
         [Theory]

@@ -34,13 +34,14 @@ namespace DrasaTra.Framework
 			try
 			{
 				InitializeApp();
-
-				this.serviceProvider = GetServiceProvider();
 			}
 			catch (Exception ex)
 			{
 				Logger.LogException(ex, null);
 			}
+
+			// Built even when a migration failed, so OnStartup can still start the main window.
+			this.serviceProvider = GetServiceProvider();
 		}
 
 		private static void InitializeApp()
@@ -171,7 +172,7 @@ namespace DrasaTra.Framework
 					var split = s.Split(new[] { '=' });
 					if (split.Length == 2)
 					{
-						settings.Add(split[0], split[1]);
+						settings[split[0]] = split[1];
 					}
 				}
 

@@ -68,8 +68,7 @@ namespace Data.Standard.Extensions
                     // passed or when the content length is unknown
                     if (progress == null || !contentLength.HasValue)
                     {
-                        // This copy does not receive the cancellation token.
-                        await download.CopyToAsync(destination);
+                        await download.CopyToAsync(destination, 81920, cancellationToken);
                         return;
                     }
 
@@ -96,8 +95,8 @@ namespace Data.Standard.Extensions
         {
             var loggerPrefix = "HttpClientExtensions.GetStringAsync";
 
-            // The whole body is buffered. The response is not disposed on this path.
-            var response = await client.GetAsync(requestUri, cancellationToken);
+            // The whole body is buffered, and the response is disposed when the method ends.
+            using var response = await client.GetAsync(requestUri, cancellationToken);
 
             if(response == null)
             {

@@ -112,7 +112,7 @@ namespace Data.Standard.Models
                 return "";
             }
 
-            Logger.LogInfo("SeldavexLauncherArguments - Decoding - " + url);
+            Logger.LogInfo("SeldavexLauncherArguments - Decoding");
 
             //Ensure prefix spaces are removed
             url = url.Trim();
@@ -121,7 +121,9 @@ namespace Data.Standard.Models
             // token on, and also turns '+' into a space.
             url = HttpUtility.UrlDecode(url);
 
-            Logger.LogInfo("SeldavexLauncherArguments - Decoded - " + url);
+            // Only the part before the token separator is logged, so the login token stays out of
+            // the log.
+            Logger.LogInfo("SeldavexLauncherArguments - Decoded - " + url.Split('|')[0]);
             return url;
         }
 
@@ -135,12 +137,12 @@ namespace Data.Standard.Models
 
             Logger.LogInfo("SeldavexLauncherArguments - Fallback to old decoder.");
 
-            // Lowercasing the whole text also lowercases any token after '|'; only "%7c" is
-            // decoded here, other escapes stay as they are.
-            url = url.Trim().ToLower();
-            if (url.IndexOf("%7c") != -1)
+            // The text keeps its case, so the token after '|' stays as it was; only "%7c" (in
+            // either case) is decoded here, other escapes stay as they are.
+            url = url.Trim();
+            if (url.IndexOf("%7c", StringComparison.OrdinalIgnoreCase) != -1)
             {
-                url = url.Replace("%7c", "|");
+                url = url.Replace("%7c", "|").Replace("%7C", "|");
             }
 
             return url;

@@ -166,15 +166,15 @@ namespace Data.Standard.Models
 
 
         /// <summary>
-        /// Ex: Returns Version {x.x.99.99}
+        /// Ex: Returns Version {x.x.9999.99}
         /// </summary>
         /// <returns></returns>
         public VersionSeldavex GetSeasonMax()
         {
             var Data = GetVersionObj();
-            // 99 fits the limits on Build (under 10000) and Revision (under 100), so this always
-            // validates.
-            return new VersionSeldavex(Data.Major, Data.Minor, 99, 99);
+            // 9999 and 99 are the highest Build (under 10000) and Revision (under 100), so this
+            // always validates.
+            return new VersionSeldavex(Data.Major, Data.Minor, 9999, 99);
         }
 
         /// <summary>
@@ -268,8 +268,7 @@ namespace Data.Standard.Models
         /// <returns>Returns {Major, Minor, Build, Revision}</returns>
         static (int Major, int Minor, int Build, int Revision) FromLong(long input)
         {
-            // Zero is handled on its own because its one-digit string cannot be cut into the eight
-            // trailing digits the slicing below needs.
+            // Zero is handled on its own.
             if (input == 0)
             {
                 return (0, 0, 0, 0);
@@ -277,9 +276,9 @@ namespace Data.Standard.Models
 
             // This relies on a value produced by ToLong: the last 2 digits are the revision, the 4
             // before them the build, and the next 2 the minor, with the rest being the major.
-            // Example: 102000304 gives 1, 02, 0003, 04. A major of 0 with a non-zero remainder
-            // leaves an empty major string, so Parse throws.
-            string str = input.ToString();
+            // Example: 102000304 gives 1, 02, 0003, 04. Padding to nine digits gives a major of 0
+            // its own digit, as in 001000203 for 0.1.2.3.
+            string str = input.ToString("D9");
             int Length = str.Length - 2;
             string R = str.Substring(Length);
 

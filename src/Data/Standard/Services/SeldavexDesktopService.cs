@@ -86,8 +86,8 @@ namespace Data.Standard.Services
                     progress.Report(0.9f, "Extracting desktop");
 
                 // This replaces the whole release folder for the host, and a failed signature
-                // check deletes it, so the installation is gone until the next successful
-                // download.
+                // check or extraction deletes it, so the installation is gone until the next
+                // successful download.
                 await _desktopStorageService.ExtractReleaseFiles(settings.SeldavexWebUri, settings, desktopStream, sharedFilesStream, cancellationToken);
                 Logger.LogInfo("Files are verified.");
                 // The installation is recorded only after extraction and verification have

@@ -35,7 +35,7 @@ namespace Data.Standard.Services
         }
         /// <summary>
         /// Any existing release folder is deleted first, so files from a previous release never
-        /// survive into the new one.
+        /// survive into the new one; the new one is deleted again when extraction fails.
         /// </summary>
         public async Task<bool> ExtractReleaseFiles(string seldavexWeb, DrasaTraSettings settings, Stream seldavexDesktopStream, Stream sharedFilesStream, CancellationToken cancellationToken = default)
         {
@@ -50,18 +50,19 @@ namespace Data.Standard.Services
             using (var seldavexDesktopZip = new System.IO.Compression.ZipArchive(seldavexDesktopStream, System.IO.Compression.ZipArchiveMode.Read))
             using (var sharedFilesZip = new System.IO.Compression.ZipArchive(sharedFilesStream, System.IO.Compression.ZipArchiveMode.Read))
             {
-                // Create base directories for the zip extraction
-                CreateExtractionDirectoriesAndGetSize(seldavexDesktopZip, extractionDirectory);
-                CreateExtractionDirectoriesAndGetSize(sharedFilesZip, extractionDirectory);
                 try
                 {
+                    // Create base directories for the zip extraction
+                    CreateExtractionDirectoriesAndGetSize(seldavexDesktopZip, extractionDirectory);
+                    CreateExtractionDirectoriesAndGetSize(sharedFilesZip, extractionDirectory);
                     await ExtractFilesToDirectory(seldavexDesktopZip, extractionDirectory, settings, cancellationToken);
                     // The shared archive is extracted after the desktop archive into the same
                     // folder, so an entry present in both is overwritten by the shared copy.
                     await ExtractFilesToDirectory(sharedFilesZip, extractionDirectory, settings, cancellationToken);
                 }
-                catch (SeldavexFileVerificationException)
+                catch (Exception)
                 {
+                    // A failed, refused or cancelled extraction leaves no half-filled release folder.
                     Directory.Delete(extractionDirectory, true);
                     throw;
                 }
@@ -89,9 +90,9 @@ namespace Data.Standard.Services
             return fullPath;
         }
         /// <summary>
-        /// Entries without "/" lie at the root and need no folder. An entry with zero compressed
-        /// length is treated as a directory, so its full name is the folder; otherwise the file
-        /// name is stripped from it. The returned value is the sum of uncompressed lengths.
+        /// Entries without "/" lie at the root and need no folder. An entry without a file name is
+        /// a directory, so its full name is the folder; otherwise the trailing file name is
+        /// stripped from it. The returned value is the sum of uncompressed lengths.
         /// </summary>
         private long CreateExtractionDirectoriesAndGetSize(ZipArchive zip, string extractionDirectory)
         {
@@ -104,13 +105,13 @@ namespace Data.Standard.Services
                 {
                     string directoryCreationString;
 
-                    if (zipArchiveEntry.CompressedLength == 0)
+                    if (zipArchiveEntry.Name.Length == 0)
                     {
                         directoryCreationString = zipArchiveEntry.FullName;
                     }
                     else
                     {
-                        directoryCreationString = zipArchiveEntry.FullName.Replace("/" + zipArchiveEntry.Name, "");
+                        directoryCreationString = zipArchiveEntry.FullName.Substring(0, zipArchiveEntry.FullName.Length - zipArchiveEntry.Name.Length - 1);
                     }
                     if (!directories.Contains(directoryCreationString))
                     {
@@ -130,8 +131,8 @@ namespace Data.Standard.Services
         {
             foreach (var zipArchiveEntry in zip.Entries)
             {
-                // Entries with zero compressed length are treated as directories and skipped.
-                if (zipArchiveEntry.CompressedLength != 0)
+                // Entries without a file name are directories and are skipped.
+                if (zipArchiveEntry.Name.Length != 0)
                 {
                     var extractPath = GetPathInsideDirectory(extractionDirectory, zipArchiveEntry.FullName);
                     using (var innerInputStream = zipArchiveEntry.Open())
@@ -141,10 +142,10 @@ namespace Data.Standard.Services
                     }
 
                     //Verify dll and exe files
-                    if (extractPath.EndsWith(".dll") || extractPath.EndsWith(".exe"))
+                    if (extractPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || extractPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     {
                         VerifyAuthenticode.VerifyAuthenticodeResult result;
-                        if (extractPath.EndsWith(".dll"))
+                        if (extractPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                             result = VerifyAuthenticode.VerificationUtility.Verify(extractPath);
                         else
                             result = VerifyAuthenticode.VerificationUtility.Verify(extractPath, settings.CertificateFingerprints);

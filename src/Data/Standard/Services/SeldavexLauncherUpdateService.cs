@@ -66,7 +66,9 @@ namespace Data.Standard.Services
                 await CopyStreamToTempFile(tempFileName, downloadedFileStream);
             }
 
-            response.IsSuccess = true;
+            // An archive without a launcher entry writes no file.
+            response.IsSuccess = File.Exists(tempFileName);
+            response.ErrorMessage = response.IsSuccess ? null : "The downloaded archive holds no launcher.";
             response.DownloadedFilePath = tempFileName;
             return response;
         }

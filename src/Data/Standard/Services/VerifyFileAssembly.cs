@@ -88,7 +88,7 @@ namespace Data.Standard.Services
                 }
             }
 
-            var chain = new X509Chain();
+            using var chain = new X509Chain();
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.EntireChain;
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
@@ -136,6 +136,14 @@ namespace Data.Standard.Services
         {
             try
             {
+                // CreateFromSignedFile does not check the file against its signature, so a file
+                // changed after signing, or with a broken signature, gives no certificate.
+                var signature = VerifyAuthenticode.VerificationUtility.Verify(fileName);
+                if (signature == VerifyAuthenticode.VerifyAuthenticodeResult.NotSigned || signature == VerifyAuthenticode.VerifyAuthenticodeResult.InvalidSignature)
+                {
+                    return null;
+                }
+
                 var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(fileName));
                 return cert;
             }
