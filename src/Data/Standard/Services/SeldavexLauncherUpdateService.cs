@@ -68,7 +68,6 @@ namespace Data.Standard.Services
 
             // An archive without a launcher entry writes no file.
             response.IsSuccess = File.Exists(tempFileName);
-            response.ErrorMessage = response.IsSuccess ? null : "The downloaded archive holds no launcher.";
             response.DownloadedFilePath = tempFileName;
             return response;
         }

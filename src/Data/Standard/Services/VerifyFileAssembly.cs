@@ -137,8 +137,9 @@ namespace Data.Standard.Services
             try
             {
                 // CreateFromSignedFile does not check the file against its signature, so a file
-                // changed after signing, or with a broken signature, gives no certificate.
-                var signature = VerifyAuthenticode.VerificationUtility.Verify(fileName);
+                // changed after signing, or with a broken signature, gives no certificate. The empty
+                // pin list skips Verify's own chain build; VerifyCertificateChain builds the chain.
+                var signature = VerifyAuthenticode.VerificationUtility.Verify(fileName, Array.Empty<string>());
                 if (signature == VerifyAuthenticode.VerifyAuthenticodeResult.NotSigned || signature == VerifyAuthenticode.VerifyAuthenticodeResult.InvalidSignature)
                 {
                     return null;
