@@ -37,7 +37,7 @@ namespace Data.Standard.Models
             }
 
             // First pass: full URL decoding, then only the part from "url-" onward is kept.
-            var startupArg = HtmlDecodeUrl(args[1]);
+            var startupArg = DecodeUrl(args[1]);
 
             if (IsValidStartupArgument(startupArg))
             {
@@ -50,7 +50,7 @@ namespace Data.Standard.Models
             if (!string.IsNullOrEmpty(args[1]) && SeldavexInstallationUri == null)
             {
                 SeldavexInstallationLoginToken = null;
-                startupArg = HtmlDecodeUrl_Old(args[1]);
+                startupArg = DecodeUrl_Old(args[1]);
                 if (IsValidStartupArgument(startupArg))
                 {
                     ApplySeldavexWebStartupArg(startupArg);
@@ -104,7 +104,7 @@ namespace Data.Standard.Models
             
         }
 
-        private static string HtmlDecodeUrl(string url)
+        private static string DecodeUrl(string url)
         {
             if (string.IsNullOrEmpty(url))
             {
@@ -128,7 +128,7 @@ namespace Data.Standard.Models
         }
 
         //Legacy startup arg parser.
-        private static string HtmlDecodeUrl_Old(string url)
+        private static string DecodeUrl_Old(string url)
         {
             if (string.IsNullOrEmpty(url))
             {

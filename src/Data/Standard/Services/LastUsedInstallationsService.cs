@@ -231,7 +231,7 @@ public class LastUsedInstallationsService : ILastUsedInstallationsService
 
             // isNamesCorrect is never set to false here, so only the URL check decides the result.
             var isNamesCorrect = true;
-            var isUrlCorrect = true;
+            var areEntriesComplete = true;
             var lastInstallsNewFormat = JsonSerializer.Deserialize<Dictionary<string, LastRunInstallation>>(lastInstallsTextOldFormat);
             if (lastInstallsNewFormat != null)
             {
@@ -239,16 +239,16 @@ public class LastUsedInstallationsService : ILastUsedInstallationsService
                 {
                     // Once one entry fails, checking stops and the whole list is replaced by an
                     // empty one.
-                    if (isUrlCorrect)
+                    if (areEntriesComplete)
                     {
                         // An entry passes only if URL, Name and LastUsed are all present.
-                        isUrlCorrect = item.Value.URL != null && item.Value.Name != null && item.Value.LastUsed.HasValue;
+                        areEntriesComplete = item.Value.URL != null && item.Value.Name != null && item.Value.LastUsed.HasValue;
                     }
                 }
             }
 
             var lastInstallsPathNewFormat = Path.Combine(appDataPath, LastUsedInstallationsService.StorageFileName);
-            if (isNamesCorrect && isUrlCorrect)
+            if (isNamesCorrect && areEntriesComplete)
             {
                 File.WriteAllText(
                     lastInstallsPathNewFormat,

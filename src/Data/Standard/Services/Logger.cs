@@ -183,12 +183,12 @@ public static class Logger
     /// <summary>
     /// Format exception to print in log with stacktrace
     /// </summary>
-    /// <param name="orignalEx"> exception for details</param>
+    /// <param name="originalEx"> exception for details</param>
     /// <returns>string exception message with stacktrace</returns>
-    private static string GetShorterExceptionMsg(System.Exception orignalEx)
+    private static string GetShorterExceptionMsg(System.Exception originalEx)
     {
         var sb = new StringBuilder();
-        var ex = orignalEx;
+        var ex = originalEx;
         try
         {
             // Follows inner exceptions at most 10 levels deep, numbering each one after the outer
@@ -199,7 +199,7 @@ public static class Logger
                 // The true argument asks for file and line information. Without debug symbols,
                 // file names are null and line numbers are 0.
                 StackTrace st = new StackTrace(ex, true);
-                sb.Append(GetShortendStack(st));
+                sb.Append(GetShortenedStack(st));
 
                 if (ex.InnerException == null)
                 {
@@ -215,11 +215,11 @@ public static class Logger
             /* no-op */
         }
 
-        if (sb.Length == 0 && orignalEx != null)
+        if (sb.Length == 0 && originalEx != null)
         {
             // Used when building the text failed before anything was written, for example when the
             // first frame lookup threw.
-            return "Failed to build exception text " + orignalEx.StackTrace;
+            return "Failed to build exception text " + originalEx.StackTrace;
         }
 
         return (sb).ToString();
@@ -232,10 +232,10 @@ public static class Logger
     /// </summary>
     /// <param name="stack"> stacktrace</param>
     /// <returns>short text</returns>
-    private static string GetShortendStack(StackTrace stack)
+    private static string GetShortenedStack(StackTrace stack)
     {
         var indent = "";
-        StringBuilder shortendStackTrace = new StringBuilder();
+        StringBuilder shortenedStackTrace = new StringBuilder();
         indent = indent + "\t";
         if (stack.FrameCount > 0)
         {
@@ -259,11 +259,11 @@ public static class Logger
                         continue;
                     }
 
-                    shortendStackTrace.AppendLine(indent + methodBase.Name + "(" + string.Join(", ", methodBase.GetParameters().Select(x => x.Name)) + ") --- " + frame.GetFileName() + " (" + frame.GetFileLineNumber() + " [" + frame.GetFileColumnNumber() + "])");
+                    shortenedStackTrace.AppendLine(indent + methodBase.Name + "(" + string.Join(", ", methodBase.GetParameters().Select(x => x.Name)) + ") --- " + frame.GetFileName() + " (" + frame.GetFileLineNumber() + " [" + frame.GetFileColumnNumber() + "])");
                 }
             }
         }
-        return shortendStackTrace.ToString();
+        return shortenedStackTrace.ToString();
     }
 
     private static bool IsSupportedNameSpace(string Name)

@@ -36,7 +36,7 @@ namespace Data.Standard.Services
             Progress<float> desktopProgress = null;
             Progress<float> sharedFilesDownloadProgress = null;
             float desktopDownloadProgressValue = 0f;
-            float desktopSharedDownloadProgresssValue = 0f;
+            float desktopSharedDownloadProgressValue = 0f;
             float totalProgress = 0f;
 
             if (progress != null)
@@ -51,7 +51,7 @@ namespace Data.Standard.Services
                     try
                     {
                         desktopDownloadProgressValue = progressVal;
-                        totalProgress = desktopDownloadProgressValue + desktopSharedDownloadProgresssValue;
+                        totalProgress = desktopDownloadProgressValue + desktopSharedDownloadProgressValue;
                         progress.Report((totalProgress / 2) * 0.9f);
                     }
                     catch
@@ -61,8 +61,8 @@ namespace Data.Standard.Services
                 {
                     try
                     {
-                        desktopSharedDownloadProgresssValue = progressVal;
-                        totalProgress = desktopDownloadProgressValue + desktopSharedDownloadProgresssValue;
+                        desktopSharedDownloadProgressValue = progressVal;
+                        totalProgress = desktopDownloadProgressValue + desktopSharedDownloadProgressValue;
                         progress.Report((totalProgress / 2) * 0.9f);
                     }
                     catch
@@ -148,20 +148,20 @@ namespace Data.Standard.Services
         }
         private void AddConfigurationsToDesktop(DrasaTraSettings settings)
         {
-            var desktopExePath = _desktopStorageService.GetReleaseFolderPath(settings.SeldavexWebUri);
+            var releaseFolderPath = _desktopStorageService.GetReleaseFolderPath(settings.SeldavexWebUri);
             var xmlFile = GetConfigFileForDesktop(settings);
 
-            var basePath = Path.Combine(desktopExePath, "Customizations");
+            var basePath = Path.Combine(releaseFolderPath, "Customizations");
 
             if (!Directory.Exists(basePath))
                 Directory.CreateDirectory(basePath);
 
-            var saveDirectory = Path.Combine(basePath, "seldavex.xml");
+            var configFilePath = Path.Combine(basePath, "seldavex.xml");
 
-            if (File.Exists(saveDirectory))
-                File.Delete(saveDirectory);
+            if (File.Exists(configFilePath))
+                File.Delete(configFilePath);
 
-            xmlFile.Save(saveDirectory);
+            xmlFile.Save(configFilePath);
         }
         private XmlDocument GetConfigFileForDesktop(DrasaTraSettings settings)
         {

@@ -72,20 +72,20 @@ namespace Data.Standard.Services
             return response;
         }
 
-        private string GetTempFileName(string fileExtention, string? overiddenDirectory = null, string? filePrefix = null)
+        private string GetTempFileName(string fileExtension, string? overriddenDirectory = null, string? filePrefix = null)
         {
-            if (!fileExtention.StartsWith("."))
+            if (!fileExtension.StartsWith("."))
             {
-                fileExtention = "." + fileExtention;
+                fileExtension = "." + fileExtension;
             }
 
-            string tmpDirectory = overiddenDirectory;
+            string tmpDirectory = overriddenDirectory;
             if (string.IsNullOrEmpty(tmpDirectory))
             {
                 tmpDirectory = Environment.ExpandEnvironmentVariables("%temp%");
             }
 
-            string fileName = $"{(filePrefix != null ? filePrefix + "_" : "")}{Guid.NewGuid()}{fileExtention}";
+            string fileName = $"{(filePrefix != null ? filePrefix + "_" : "")}{Guid.NewGuid()}{fileExtension}";
 
             return Path.Combine(tmpDirectory, fileName);
         }

@@ -54,9 +54,9 @@ namespace Data.Standard.Services
                 }
             }
 
-            var checkOline= mode.HasFlag(CertificateVerifyMode.OnlineRevocationCheck);
+            var checkOnline= mode.HasFlag(CertificateVerifyMode.OnlineRevocationCheck);
 
-            var result = VerifyCertificateChain(cert,checkOline);
+            var result = VerifyCertificateChain(cert,checkOnline);
             return result;
         }
 

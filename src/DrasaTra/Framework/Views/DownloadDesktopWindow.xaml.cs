@@ -32,14 +32,14 @@ namespace DrasaTra.Framework.Views
 
 		private void DownloadDesktopWindow_Loaded(object sender, RoutedEventArgs e)
 		{
-			this.DownloadDT(this.Settings);
+			this.DownloadDesktop(this.Settings);
 		}
 
 		/// <summary>
 		/// Starts from Loaded, so Settings must be set before the window is shown. The window
 		/// closes itself once the download task finishes or fails.
 		/// </summary>
-		private async void DownloadDT(DrasaTraSettings settings)
+		private async void DownloadDesktop(DrasaTraSettings settings)
 		{
 			var progress = new ProgressWithText<float>("Downloading desktop");
 			progress.ProgressChanged += Progress_ProgressChanged;
