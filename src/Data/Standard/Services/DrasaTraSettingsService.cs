@@ -170,12 +170,11 @@ public class DrasaTraSettingsService : IDrasaTraSettingsService
             return false;
         }
 
-        var currentVersion = currentDesktopVersion;
         var remoteVersion = seldavexSettings.SeldavexDesktopVersion.Value;
 
         // The result is decided by IsDatabaseCompatible on the local version with the remote one
         // as its argument.
-        return currentVersion.IsDatabaseCompatible(remoteVersion);
+        return currentDesktopVersion.IsDatabaseCompatible(remoteVersion);
     }
 
     public class VersionJsonException : Exception

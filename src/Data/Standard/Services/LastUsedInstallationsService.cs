@@ -229,8 +229,6 @@ public class LastUsedInstallationsService : ILastUsedInstallationsService
                 return;
             }
 
-            // isNamesCorrect is never set to false here, so only the URL check decides the result.
-            var isNamesCorrect = true;
             var areEntriesComplete = true;
             var lastInstallsNewFormat = JsonSerializer.Deserialize<Dictionary<string, LastRunInstallation>>(lastInstallsTextOldFormat);
             if (lastInstallsNewFormat != null)
@@ -248,7 +246,7 @@ public class LastUsedInstallationsService : ILastUsedInstallationsService
             }
 
             var lastInstallsPathNewFormat = Path.Combine(appDataPath, LastUsedInstallationsService.StorageFileName);
-            if (isNamesCorrect && areEntriesComplete)
+            if (areEntriesComplete)
             {
                 File.WriteAllText(
                     lastInstallsPathNewFormat,

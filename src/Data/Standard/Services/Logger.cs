@@ -222,7 +222,7 @@ public static class Logger
             return "Failed to build exception text " + originalEx.StackTrace;
         }
 
-        return (sb).ToString();
+        return sb.ToString();
     }
 
 
@@ -234,9 +234,8 @@ public static class Logger
     /// <returns>short text</returns>
     private static string GetShortenedStack(StackTrace stack)
     {
-        var indent = "";
+        var indent = "\t";
         StringBuilder shortenedStackTrace = new StringBuilder();
-        indent = indent + "\t";
         if (stack.FrameCount > 0)
         {
             StackFrame[] stackFrame = stack.GetFrames();

@@ -21,8 +21,8 @@ namespace Data.Standard.Services
 
         public SeldavexLauncherUpdateStatus GetUpdateStatus(VersionSeldavex runningVersion, DrasaTraSettings launcherSettings)
         {
-            VersionSeldavex? downloadedVersion = launcherSettings.SeldavexLauncherVersion ?? new VersionSeldavex(launcherSettings.SeldavexLauncherVersionString);
-            return GetUpdateStatus(runningVersion, downloadedVersion.Value);
+            VersionSeldavex remoteVersion = launcherSettings.SeldavexLauncherVersion ?? new VersionSeldavex(launcherSettings.SeldavexLauncherVersionString);
+            return GetUpdateStatus(runningVersion, remoteVersion);
         }
 
         public SeldavexLauncherUpdateStatus GetUpdateStatus(VersionSeldavex runningVersion, VersionSeldavex remoteVersion)

@@ -56,8 +56,7 @@ namespace Data.Standard.Services
 
             var checkOnline= mode.HasFlag(CertificateVerifyMode.OnlineRevocationCheck);
 
-            var result = VerifyCertificateChain(cert,checkOnline);
-            return result;
+            return VerifyCertificateChain(cert,checkOnline);
         }
 
         private static bool CompareSerial(string a, string b)
@@ -112,7 +111,7 @@ namespace Data.Standard.Services
                                 X509VerificationFlags.IgnoreNotTimeNested;
 
             List<string> messages = new List<string>();
-            var chainResult = chain.Build(cert as X509Certificate2);
+            var chainResult = chain.Build(cert);
 
             foreach (var chainElement in chain.ChainElements)
             {
@@ -145,8 +144,7 @@ namespace Data.Standard.Services
                     return null;
                 }
 
-                var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(fileName));
-                return cert;
+                return new X509Certificate2(X509Certificate.CreateFromSignedFile(fileName));
             }
             catch
             {

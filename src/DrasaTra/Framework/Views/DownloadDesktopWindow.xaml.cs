@@ -62,14 +62,9 @@ namespace DrasaTra.Framework.Views
 			{
 				// Only a ProgressWithText sender carries a label; any other sender still moves the
 				// bar.
-				if (sender != null && sender is ProgressWithText<float>)
+				if (sender is ProgressWithText<float> progress)
 				{
-					ProgressWithText<float> progress = sender as ProgressWithText<float>;
-
-					if (progress != null)
-					{
-						lProgressAction.Text = progress.ProgressText;
-					}
+					lProgressAction.Text = progress.ProgressText;
 				}
 
 				// The reported value is a fraction, so 0.42 shows as 42 on the bar.
