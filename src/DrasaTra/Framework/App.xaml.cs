@@ -1,7 +1,5 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -194,8 +192,6 @@ namespace DrasaTra.Framework
 			}
 		}
 
-		[DebuggerNonUserCode()]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
 		[STAThread()]
 		public static void Main()
 		{
